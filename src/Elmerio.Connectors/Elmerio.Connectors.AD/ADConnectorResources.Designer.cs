@@ -57,6 +57,24 @@ namespace Elmerio.Connectors.AD {
         }
         
         /// <summary>
+        ///   Looks up a localized string for the connector's description.
+        /// </summary>
+        internal static string ADConnectorDescription {
+            get {
+                return ResourceManager.GetString("ADConnectorDescription", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string for the connector's display name.
+        /// </summary>
+        internal static string ADConnectorDisplayName {
+            get {
+                return ResourceManager.GetString("ADConnectorDisplayName", resourceCulture);
+            }
+        }
+        
+        /// <summary>
         ///   Looks up a localized resource of type System.Drawing.Bitmap.
         /// </summary>
         internal static System.Drawing.Bitmap Directory_256 {

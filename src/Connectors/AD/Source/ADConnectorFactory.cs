@@ -83,7 +83,7 @@ namespace Elmerio.Connectors.AD
     {
       get
       {
-        return ADResources.ADConnectorDisplayName;
+        return ADConnectorResources.ADConnectorDisplayName;
       }
     }
 
@@ -91,7 +91,7 @@ namespace Elmerio.Connectors.AD
     {
       get
       {
-        return ADResources.ADConnectorDescription;
+        return ADConnectorResources.ADConnectorDescription;
       }
     }
 
