@@ -12,7 +12,7 @@ if [ -n "$missing" ]; then
   apt-get update -qq && DEBIAN_FRONTEND=noninteractive apt-get install -y -qq $missing >/dev/null
 fi
 if [ ! -f "$root/etc/smb.conf" ]; then
-  rm -rf "$root"; mkdir -p "$root/etc" "$root/state" "$root/cache" "$root/private" "$root/lock" "$root/pid"
+  rm -rf "$root"; mkdir -p "$root/pid"
   samba-tool domain provision --realm=ELMERIO.TEST --domain=ELMERIO --server-role=dc --dns-backend=NONE \
     --adminpass="$password" --targetdir="$root" --option="server services = ldap" \
     --option="pid directory = $root/pid" --option="interfaces = lo" --option="bind interfaces only = yes" >/dev/null

@@ -230,7 +230,7 @@ namespace Elmerio.Connectors.AD
             long uSNChangedToken = GetUsnChangedToken(changeState);
 
             string filter = string.Format(
-                "(&{0}(!uSNChanged<={1}))",
+                "(&{0}(!(uSNChanged<={1})))",
                 _ConnectorInformation.Filter,
                 uSNChangedToken);
 

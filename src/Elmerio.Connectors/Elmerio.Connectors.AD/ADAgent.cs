@@ -1,4 +1,5 @@
 using System;
+using System.Collections;
 using System.Collections.Generic;
 using System.DirectoryServices.Protocols;
 using System.Globalization;
@@ -98,7 +99,12 @@ namespace Elmerio.Connectors.AD
             foreach (var attribute in attributes)
             {
                 var modification = new DirectoryAttributeModification { Name = attribute.Key, Operation = DirectoryAttributeOperation.Replace };
-                modification.AddRange(attribute.Value.ToArray());
+                foreach (object value in attribute.Value)
+                {
+                    // A value is a string or a byte[]: the collection's own Add takes either.
+                    ((IList)modification).Add(value);
+                }
+
                 request.Modifications.Add(modification);
             }
 
