@@ -86,6 +86,8 @@ public class ADConnectorTests : IClassFixture<Host>
         Assert.StartsWith("S-1-5-21-", entities[never].GetValue<StringValue>("objectSid").Value);
         Assert.Equal(Host.Read(never, "objectGUID").Attributes["objectGUID"].GetValues(typeof(byte[]))[0], entities[never].GetValue<ByteValue>("objectGUID").Value);
         Assert.False(entities[never].Contains("pwdLastSet"));
+        Assert.Equal(new IntegerValue(0), entities[never].GetValueEntry("countryCode"));
+        Assert.InRange(entities[never].GetValue<TimestampValue>("createTimeStamp").Value, DateTime.UtcNow.AddMinutes(-5), DateTime.UtcNow);
         Assert.Equal(entities.Keys.Max(dn => long.Parse((string)Host.Read(dn, "uSNChanged").Attributes["uSNChanged"][0])), state.GetValue<long>("UsnChanged"));
     }
 

@@ -31,18 +31,16 @@ namespace Elmerio.Connectors.AD
         }
 
         /// <summary>
-        /// Searches the container page by page; the full import restricts the filter to the primary object class.
+        /// Searches the container for the entries of the primary object class that match the filter; page by page where asked (the full import).
         /// </summary>
-        public async Task<IEnumerable<SearchResultEntry>> GetEntriesAsync(string container, string filter, int pageSize, IEnumerable<string> attributes, string primaryObjectClass, bool restrictToPrimaryObjectClass, CancellationToken cancellationToken)
+        public async Task<IEnumerable<SearchResultEntry>> GetEntriesAsync(string container, string filter, int pageSize, IEnumerable<string> attributes, string primaryObjectClass, bool pagedSearch, CancellationToken cancellationToken)
         {
-            if (restrictToPrimaryObjectClass)
-            {
-                filter = string.Format("(&(objectClass={0}){1})", primaryObjectClass, filter);
-            }
-
-            var request = new SearchRequest(container, filter, SearchScope.Subtree, attributes.ToArray());
+            var request = new SearchRequest(container, string.Format("(&(objectClass={0}){1})", primaryObjectClass, filter), SearchScope.Subtree, attributes.ToArray());
             var paging = new PageResultRequestControl(pageSize);
-            request.Controls.Add(paging);
+            if (pagedSearch)
+            {
+                request.Controls.Add(paging);
+            }
 
             var entries = new List<SearchResultEntry>();
             do
@@ -50,7 +48,7 @@ namespace Elmerio.Connectors.AD
                 cancellationToken.ThrowIfCancellationRequested();
                 var response = (SearchResponse)await SendAsync(request);
                 entries.AddRange(response.Entries.Cast<SearchResultEntry>());
-                paging.Cookie = response.Controls.OfType<PageResultResponseControl>().Single().Cookie;
+                paging.Cookie = response.Controls.OfType<PageResultResponseControl>().Select(control => control.Cookie).SingleOrDefault() ?? new byte[0];
             }
             while (paging.Cookie.Length > 0);
 

@@ -52,18 +52,38 @@ namespace Elmerio.Connectors.AD
             }
 
             var text = (string)value;
-            if (valueType != ValueType.Date && valueType != ValueType.DateTime)
+            switch (valueType)
             {
-                return text;
-            }
+                case ValueType.Integer:
+                    return int.Parse(text, CultureInfo.InvariantCulture);
 
+                case ValueType.Long:
+                    return long.Parse(text, CultureInfo.InvariantCulture);
+
+                case ValueType.Boolean:
+                    return text == "TRUE";
+
+                case ValueType.Date:
+                case ValueType.DateTime:
+                    return ConvertTime(text);
+
+                default:
+                    return text;
+            }
+        }
+
+        /// <summary>
+        /// A GeneralizedTime, or a FILETIME integer such as pwdLastSet's (0: no value), as a UTC time.
+        /// </summary>
+        private static object ConvertTime(string text)
+        {
             if (text.EndsWith("Z", StringComparison.Ordinal))
             {
                 return DateTime.ParseExact(text.Substring(0, 14), "yyyyMMddHHmmss", CultureInfo.InvariantCulture, DateTimeStyles.AssumeUniversal | DateTimeStyles.AdjustToUniversal);
             }
 
             long fileTime = long.Parse(text, CultureInfo.InvariantCulture);
-            return fileTime == 0 ? null : DateTime.FromFileTimeUtc(fileTime);
+            return fileTime == 0 ? null : (object)DateTime.FromFileTimeUtc(fileTime);
         }
 
         /// <summary>
