@@ -1,5 +1,4 @@
 using System;
-using System.Linq;
 using System.Xml.Linq;
 using Elmerio.Framework;
 
@@ -25,7 +24,7 @@ namespace Elmerio.Connectors.AD
                 factoryInformation.AttributeValue("filter"),
                 factoryInformation.AttributeValue("primaryObjectClass"),
                 (int)factoryInformation.Attribute("pageSize"),
-                largeAttributes.Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries).ToArray());
+                largeAttributes.Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries));
         }
     }
 }
