@@ -79,8 +79,8 @@ namespace Elmerio.Connectors.AD
 
                     await SendAsync(request);
 
-                    var response = (SearchResponse)await SendAsync(new SearchRequest(instruction.DN, "(objectClass=*)", SearchScope.Base, "objectGUID"));
-                    results.Add(Tuple.Create(new Guid((byte[])response.Entries[0].Attributes["objectGUID"].GetValues(typeof(byte[]))[0]), (Exception)null));
+                    SearchResultEntry entry = await ReadEntryAsync(instruction.DN, "objectGUID");
+                    results.Add(Tuple.Create(new Guid((byte[])entry.Attributes["objectGUID"].GetValues(typeof(byte[]))[0]), (Exception)null));
                 }
                 catch (Exception ex)
                 {
@@ -130,9 +130,9 @@ namespace Elmerio.Connectors.AD
 
         public async Task<StringValue> LookupDNFromObjectGUIDAsync(byte[] objectGuid)
         {
-            var response = (SearchResponse)await SendAsync(new SearchRequest(string.Format("<GUID={0}>", new Guid(objectGuid)), "(objectClass=*)", SearchScope.Base, "1.1"));
+            SearchResultEntry entry = await ReadEntryAsync(string.Format("<GUID={0}>", new Guid(objectGuid)), "1.1");
 
-            return response.Entries[0].DistinguishedName;
+            return entry.DistinguishedName;
         }
 
         public async Task SetPasswordAsync(StringValue dn, byte[] password)
@@ -158,8 +158,8 @@ namespace Elmerio.Connectors.AD
             while (true)
             {
                 string rangedName = string.Format(CultureInfo.InvariantCulture, "{0};range={1}-*", attributeName, start);
-                var response = (SearchResponse)await SendAsync(new SearchRequest(dn, "(objectClass=*)", SearchScope.Base, rangedName));
-                DirectoryAttribute attribute = response.Entries[0].Attributes.Values.Cast<DirectoryAttribute>().FirstOrDefault();
+                SearchResultEntry entry = await ReadEntryAsync(dn, rangedName);
+                DirectoryAttribute attribute = entry.Attributes.Values.Cast<DirectoryAttribute>().FirstOrDefault();
                 if (attribute == null)
                 {
                     return values;
@@ -175,6 +175,13 @@ namespace Elmerio.Connectors.AD
 
                 start = int.Parse(end, CultureInfo.InvariantCulture) + 1;
             }
+        }
+
+        private async Task<SearchResultEntry> ReadEntryAsync(string dn, string attribute)
+        {
+            var response = (SearchResponse)await SendAsync(new SearchRequest(dn, "(objectClass=*)", SearchScope.Base, attribute));
+
+            return response.Entries[0];
         }
 
         private Task<DirectoryResponse> SendAsync(DirectoryRequest request)
