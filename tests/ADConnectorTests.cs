@@ -200,6 +200,7 @@ public class ADConnectorTests : IClassFixture<Host>
     {
         Assert.Equal("True", (string)_Host.PlugIns.Call<XElement, XElement>("CheckADUserExists", Request("Administrator")).Attribute("userExists"));
         Assert.Equal("False", (string)_Host.PlugIns.Call<XElement, XElement>("CheckADUserExists", Request(Host.Unique("x"))).Attribute("userExists"));
+        Assert.Equal("False", (string)_Host.PlugIns.Call<XElement, XElement>("CheckADUserExists", Request("Admin*")).Attribute("userExists"));
     }
 
     [Fact]

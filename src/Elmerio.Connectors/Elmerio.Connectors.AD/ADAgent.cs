@@ -142,7 +142,7 @@ namespace Elmerio.Connectors.AD
 
         public async Task<bool> CheckUserExists(string sAMAccountName, string rootDN)
         {
-            var response = (SearchResponse)await SendAsync(new SearchRequest(rootDN, string.Format("(&(objectClass=user)(sAMAccountName={0}))", sAMAccountName), SearchScope.Subtree, "1.1"));
+            var response = (SearchResponse)await SendAsync(new SearchRequest(rootDN, string.Format("(&(objectClass=user)(sAMAccountName={0}))", ADHelpers.EscapeFilterValue(sAMAccountName)), SearchScope.Subtree, "1.1"));
 
             return response.Entries.Count > 0;
         }
