@@ -20,8 +20,7 @@ namespace Elmerio.Connectors.AD
 
         public IEntitySchemaConfiguration GetSchema( ISchemaProviderFactoryInformation factoryInformation )
         {
-            ISchemaProviderFactoryInformation factoryInfo = factoryInformation;
-            IMultiKeyedConnectorFactoryInformation innerFactoryInformation = ( IMultiKeyedConnectorFactoryInformation ) factoryInfo;
+            IMultiKeyedConnectorFactoryInformation innerFactoryInformation = ( IMultiKeyedConnectorFactoryInformation ) factoryInformation;
 
             IEntitySchemaConfigurationUtility schemaUtility = innerFactoryInformation.SchemaConfigurationUtility;
 
