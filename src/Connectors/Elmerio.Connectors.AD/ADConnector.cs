@@ -264,7 +264,7 @@ namespace Elmerio.Connectors.AD
 
                 byte[] pwd = ADHelpers.PreparePassword(newPassword);
 
-                await agent.SetPasswordAsync(dn, pwd.ToArray());
+                await agent.SetPasswordAsync(dn, pwd);
             }
         }
 
