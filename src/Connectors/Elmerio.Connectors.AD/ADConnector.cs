@@ -275,7 +275,7 @@ namespace Elmerio.Connectors.AD
             int successCount = 0;
             int failureCount = 0;
 
-            IDictionary<MultiKeyValue<GroupedNameValueCollectionKey>, IEntity> originalEntity = originalEntities.ToDictionary(GetEntityUniqueId);
+            IDictionary<MultiKeyValue<GroupedNameValueCollectionKey>, IEntity> originalEntitiesById = originalEntities.ToDictionary(GetEntityUniqueId);
 
             foreach (IConnectorEntity entity in entities)
             {
@@ -289,7 +289,7 @@ namespace Elmerio.Connectors.AD
                     // Therefore all changes would equal all values within the entities (non null).
                     //
                     IEntity original;
-                    originalEntity.TryGetValue(entityId, out original);
+                    originalEntitiesById.TryGetValue(entityId, out original);
 
                     string[] changedFields =
                         _Schema
